@@ -36,8 +36,10 @@ public sealed class GamepadServer : IDisposable
     {
         _udp = new UdpClient(new IPEndPoint(IPAddress.Any, 50505));
         _udp.Client.ReceiveTimeout = 100;
-        // Turn off SIO_UDP_CONNRESET so ICMP "port unreachable" replies don't break receiving.
-        _udp.Client.IOControl(unchecked((int)0x9800000C), new byte[1], null);
+        // Turn off SIO_UDP_CONNRESET so ICMP "port unreachable" replies don't break receiving. It is a
+        // Winsock-only control.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            _udp.Client.IOControl(unchecked((int)0x9800000C), new byte[1], null);
 
         _thread = new Thread(Loop) { IsBackground = true, Name = "udp", Priority = ThreadPriority.AboveNormal };
         _thread.Start();

@@ -23,5 +23,5 @@ public interface IGamepadOutput : IDisposable
     void Reset();
 
     /// <summary>Motore grande e piccolo dell'ultimo rumble richiesto dal telefono: 0 = fermo.</summary>
-    (byte SmallMotor, byte LargeMotor) Rumble { get; }
+    (byte Large, byte Small) Rumble { get; }
 }

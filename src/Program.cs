@@ -83,9 +83,8 @@ internal static class Program
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.SystemAware);
             Application.Run(new TrayApp(server, output, keyFilePath, modeChosen,
-                nagAutostart: !autostarted, firstRunAutostartJustEnabled: autoEnabledByFirstRun));
+                showWelcome: !autostarted, firstRun: autoEnabledByFirstRun));
         }
 
         // The server feeds the output, so it stops first.

@@ -43,7 +43,7 @@ public sealed class XboxOutput : IGamepadOutput
     public byte Mode => 1;
 
     /// <summary>Motore grande e piccolo dell'ultimo rumble richiesto dal telefono: 0 = fermo.</summary>
-    public (byte SmallMotor, byte LargeMotor) Rumble
+    public (byte Large, byte Small) Rumble
     {
         get
         {
