@@ -1,7 +1,8 @@
 # Builds the native stand-in, the program and the tests; see README.md.
 STUBS := $(CURDIR)/stubs
 NATIVE := $(STUBS)/win32/libuser32.so
-EXE := src/bin/Debug/net48/LantaVex.exe
+# The stand-ins of stubs/, for the program and for the tests that start it.
+STANDINS := LD_LIBRARY_PATH=$(STUBS)/win32 LD_PRELOAD=$(STUBS)/win32/libkernel32.so PATH="$(STUBS)/bin:$$PATH"
 DISPLAY_RUN := $(if $(DISPLAY),,xvfb-run -a)
 
 .PHONY: test run
@@ -12,8 +13,8 @@ $(NATIVE): $(STUBS)/win32/win32.c
 	ln -sf libuser32.so $(STUBS)/win32/libkernel32.so
 
 test: $(NATIVE)
-	$(DISPLAY_RUN) dotnet test tests/LantaVex.Tests
+	$(STANDINS) $(DISPLAY_RUN) dotnet test tests/LantaVex.Tests
 
 run: $(NATIVE)
 	dotnet build src/LantaVex.csproj
-	LD_LIBRARY_PATH=$(STUBS)/win32 LD_PRELOAD=$(STUBS)/win32/libkernel32.so PATH="$(STUBS)/bin:$$PATH" mono $(EXE) $(ARGS)
+	$(STANDINS) mono src/bin/Debug/net48/LantaVex.exe $(ARGS)
