@@ -88,6 +88,9 @@ public sealed class KeyMap
                 // unmapped.
                 if (loaded != null)
                 {
+                    // Button names match in any case, as the output reads them, so a name the file
+                    // writes in another case is not given its default as well.
+                    loaded.Buttons = new(loaded.Buttons, StringComparer.OrdinalIgnoreCase);
                     // Buttons added in a newer version get their default instead of reading as unmapped.
                     foreach (var (button, key) in Default().Buttons) loaded.Buttons.TryAdd(button, key);
                     return loaded;
