@@ -1,58 +1,73 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
+using System.Text;
 
 namespace LantaVex.Tests;
 
-/// <summary>LantaVex.exe started as its users start it: under mono, with the stand-ins of stubs/.</summary>
+/// <summary>LantaVex.exe started as its users start it: under mono, with the stand-ins of stubs/ that
+/// `make test` puts in the environment.</summary>
 internal sealed class AppProcess : IDisposable
 {
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
 
     private readonly Process _process;
+    private readonly StringBuilder _output = new();
 
-    public AppProcess(string args, Dictionary<string, string>? env = null)
+    /// <param name="env">Variables to set; a null value removes one.</param>
+    /// <param name="terminal">Starts it on a terminal (script), as from a shell, so that Ctrl+C reaches it.</param>
+    public AppProcess(string args, Dictionary<string, string?>? env = null, bool terminal = false)
     {
-        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Root, "src/bin/Debug/net48/LantaVex.exe")}\" {args}")
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        string win32 = Path.Combine(Root, "stubs/win32");
-        info.EnvironmentVariables["LD_LIBRARY_PATH"] = win32;
-        info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(win32, "libkernel32.so");
-        info.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs/bin") + ":" + info.EnvironmentVariables["PATH"];
+        string command = $"'{Path.Combine(Root, "src/bin/Debug/net48/LantaVex.exe")}' {args}";
+        var info = terminal ? new ProcessStartInfo("script", $"-qfec \"mono {command}\" /dev/null") : new ProcessStartInfo("mono", command);
+        info.UseShellExecute = false;
+        info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
         foreach (var pair in env ?? [])
-            info.EnvironmentVariables[pair.Key] = pair.Value;
+        {
+            if (pair.Value is null) info.EnvironmentVariables.Remove(pair.Key);
+            else info.EnvironmentVariables[pair.Key] = pair.Value;
+        }
         _process = Process.Start(info)!;
+        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
     }
 
-    /// <summary>Sends one packet to the program's port and returns the reply, or null.</summary>
-    public static byte[]? Ask(byte[] packet, int timeoutMs = 500)
+    /// <summary>Everything it printed so far, standard output and error together.</summary>
+    public string Output
     {
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        udp.Client.ReceiveTimeout = timeoutMs;
-        udp.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, Protocol.Port));
-        try
-        {
-            IPEndPoint from = new(IPAddress.Any, 0);
-            return udp.Receive(ref from);
-        }
-        catch (SocketException)
-        {
-            return null;
-        }
+        get { lock (_output) return _output.ToString(); }
     }
 
     /// <summary>Discover packets until the program answers (it is listening), for up to 20 s.</summary>
     public byte[] WaitForDiscoverReply()
     {
-        var discover = new byte[] { (byte)'U', (byte)'B', (byte)'G', (byte)'P', Protocol.Version, Protocol.TypeDiscover };
+        using var phone = new Phone();
         for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 20 && !_process.HasExited;)
-            if (Ask(discover) is { } reply)
+        {
+            phone.Send(TestKit.Packet(Protocol.TypeDiscover));
+            if (phone.Receive() is { } reply)
                 return reply;
-        throw new TimeoutException("LantaVex did not answer: " + _process.StandardError.ReadToEnd());
+        }
+        throw new TimeoutException("LantaVex did not answer:\n" + Output);
+    }
+
+    /// <summary>Ctrl+C, as typed on the terminal.</summary>
+    public void CtrlC()
+    {
+        // Mono's console asks the terminal where the cursor is (ESC[6n) and reads the answer first.
+        _process.StandardInput.Write("\x1b[1;1R");
+        _process.StandardInput.Flush();
+        Thread.Sleep(300);
+        _process.StandardInput.Write('\x03');
+        _process.StandardInput.Flush();
+    }
+
+    /// <summary>Waits for it to end and returns its exit code.</summary>
+    public int WaitForExit()
+    {
+        Assert.True(_process.WaitForExit(20000), "LantaVex did not end:\n" + Output);
+        _process.WaitForExit();
+        return _process.ExitCode;
     }
 
     public void Dispose()
