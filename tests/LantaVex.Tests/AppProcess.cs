@@ -66,6 +66,7 @@ internal sealed class AppProcess : IDisposable
     public int WaitForExit()
     {
         Assert.True(_process.WaitForExit(20000), "LantaVex did not end:\n" + Output);
+        // Without a timeout, it also waits until the last output has been read.
         _process.WaitForExit();
         return _process.ExitCode;
     }
