@@ -72,7 +72,7 @@ public class StartTests
     [Fact]
     public void XboxModeSendsFullReportsAndTheGamesRumble()
     {
-        string bus = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        string bus = TestKit.TempFolder();
         using var app = new AppProcess("--console --verbose", new() { ["VIGEMBUS_STANDIN"] = bus });
         Assert.Equal(Protocol.ModeXbox, app.WaitForDiscoverReply()[Protocol.HeaderSize]);
         Assert.Contains("Mode: Xbox controller (ViGEmBus)", app.Output);
@@ -107,7 +107,7 @@ public class StartTests
     [Fact]
     public void TrayStartWelcomesAndKeepsTheRunEntry()
     {
-        string home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        string home = TestKit.TempFolder();
         string run = Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml");
         var env = new Dictionary<string, string?>(NoDriver) { ["HOME"] = home };
         string welcome = "Running next to the clock. PC address: " + (GamepadServer.LocalAddresses().FirstOrDefault().Address ?? "-");

@@ -28,6 +28,10 @@ internal static class TestKit
         return Packet(Protocol.TypeState, body);
     }
 
+    /// <summary>A new empty folder under the temp folder.</summary>
+    public static string TempFolder() =>
+        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+
     /// <summary>Polls until <paramref name="done" /> holds, running posted Windows Forms work meanwhile.</summary>
     public static void Until(Func<bool> done, string what, int timeoutMs = 5000)
     {

@@ -90,8 +90,8 @@ public class TrayTests : IDisposable
             Autostart.Set(enabled);
         }
 
-        // Notepad and the browser are started by name; stand-ins on PATH record what they get.
-        string bin = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        // Notepad is started by name; a script of that name first on PATH records what it gets.
+        string bin = TestKit.TempFolder();
         File.WriteAllText(Path.Combine(bin, "notepad.exe"), "#!/bin/sh\necho \"$@\" > \"$0.args\"\n");
         System.Diagnostics.Process.Start("chmod", $"+x {bin}/notepad.exe")!.WaitForExit();
         string path = Environment.GetEnvironmentVariable("PATH")!;
