@@ -17,7 +17,8 @@ internal sealed class AppProcess : IDisposable
     public AppProcess(string args, Dictionary<string, string?>? env = null, bool terminal = false)
     {
         string command = $"'{Path.Combine(Root, "src/bin/Debug/net48/LantaVex.exe")}' {args}";
-        var info = terminal ? new ProcessStartInfo("script", $"-qfec \"mono {command}\" /dev/null") : new ProcessStartInfo("mono", command);
+        // exec: script's shell ($SHELL, else sh) would otherwise also get Ctrl+C's SIGINT and die of it.
+        var info = terminal ? new ProcessStartInfo("script", $"-qfec \"exec mono {command}\" /dev/null") : new ProcessStartInfo("mono", command);
         info.UseShellExecute = false;
         info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
         foreach (var pair in env ?? [])
