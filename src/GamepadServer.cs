@@ -34,7 +34,7 @@ public sealed class GamepadServer : IDisposable
 
     public void Start()
     {
-        _udp = new UdpClient(new IPEndPoint(IPAddress.Any, 50505));
+        _udp = new UdpClient(new IPEndPoint(IPAddress.Any, Protocol.Port));
         _udp.Client.ReceiveTimeout = 100;
         // Turn off SIO_UDP_CONNRESET so ICMP "port unreachable" replies don't break receiving. It is a
         // Winsock-only control.
@@ -115,18 +115,18 @@ public sealed class GamepadServer : IDisposable
                 {
                     switch (type)
                     {
-                        case 2:   // ping
+                        case Protocol.TypePing:
                             byte[]? pong = Protocol.Pong(data, _output.Mode);
                             if (pong is not null)
                                 udp.Send(pong, pong.Length, remote);
                             break;
 
-                        case 4:   // discover
+                        case Protocol.TypeDiscover:
                             byte[] reply = Protocol.DiscoverReply(_output.Mode, Environment.MachineName);
                             udp.Send(reply, reply.Length, remote);
                             break;
 
-                        case 1:   // controller state
+                        case Protocol.TypeState:
                             if (!Protocol.TryParseState(data, out GamepadState s))
                                 break;
 
@@ -158,7 +158,7 @@ public sealed class GamepadServer : IDisposable
                             }
                             break;
 
-                        case 6:   // bye
+                        case Protocol.TypeBye:
                             if (remote.Equals(phone))
                             {
                                 _output.Reset();

@@ -18,12 +18,12 @@ public sealed class KeyboardMouseOutput : IGamepadOutput
     // Each button arrives as one of these bits; trigger amounts come separately.
     private static readonly (string Name, ushort Bit)[] ButtonNames =
     [
-        ("A", 0x1000), ("B", 0x2000), ("X", 0x4000), ("Y", 0x8000),
-        ("LB", 0x0100), ("RB", 0x0200),
-        ("LS", 0x0040), ("RS", 0x0080),
-        ("Back", 0x0020), ("Start", 0x0010), ("Guide", 0x0400),
-        ("DpadUp", 0x0001), ("DpadDown", 0x0002),
-        ("DpadLeft", 0x0004), ("DpadRight", 0x0008),
+        ("A", Protocol.A), ("B", Protocol.B), ("X", Protocol.X), ("Y", Protocol.Y),
+        ("LB", Protocol.LeftShoulder), ("RB", Protocol.RightShoulder),
+        ("LS", Protocol.LeftThumb), ("RS", Protocol.RightThumb),
+        ("Back", Protocol.Back), ("Start", Protocol.Start), ("Guide", Protocol.Guide),
+        ("DpadUp", Protocol.DpadUp), ("DpadDown", Protocol.DpadDown),
+        ("DpadLeft", Protocol.DpadLeft), ("DpadRight", Protocol.DpadRight),
     ];
 
     // Key names → scan codes (hardware codes, which keeps DirectInput games happy).
@@ -62,7 +62,7 @@ public sealed class KeyboardMouseOutput : IGamepadOutput
         _mouseThread.Start();
     }
 
-    public byte Mode => 0;
+    public byte Mode => Protocol.ModeKeyboard;
     public string Name => "Keyboard and mouse";
     public (byte Large, byte Small) Rumble => (0, 0);
 
@@ -151,7 +151,7 @@ public sealed class KeyboardMouseOutput : IGamepadOutput
                 break;
 
             case Kind.Wheel:
-                if (down) NativeInput.Mouse(0x0800, 0, 0, b.Wheel);
+                if (down) NativeInput.Mouse(NativeInput.MouseWheel, 0, 0, b.Wheel);
                 break;
         }
     }
@@ -214,7 +214,7 @@ public sealed class KeyboardMouseOutput : IGamepadOutput
                 ay -= dy;
 
                 if (dx != 0 || dy != 0)
-                    NativeInput.Mouse(0x0001, dx, dy, 0);
+                    NativeInput.Mouse(NativeInput.MouseMove, dx, dy, 0);
             }
         }
         finally
@@ -284,9 +284,9 @@ public sealed class KeyboardMouseOutput : IGamepadOutput
     {
         switch (name.ToLowerInvariant())
         {
-            case "mouseleft": return new Binding(name, Kind.MouseButton, DownFlag: 0x0002, UpFlag: 0x0004);
-            case "mouseright": return new Binding(name, Kind.MouseButton, DownFlag: 0x0008, UpFlag: 0x0010);
-            case "mousemiddle": return new Binding(name, Kind.MouseButton, DownFlag: 0x0020, UpFlag: 0x0040);
+            case "mouseleft": return new Binding(name, Kind.MouseButton, DownFlag: NativeInput.MouseLeftDown, UpFlag: NativeInput.MouseLeftUp);
+            case "mouseright": return new Binding(name, Kind.MouseButton, DownFlag: NativeInput.MouseRightDown, UpFlag: NativeInput.MouseRightUp);
+            case "mousemiddle": return new Binding(name, Kind.MouseButton, DownFlag: NativeInput.MouseMiddleDown, UpFlag: NativeInput.MouseMiddleUp);
             case "wheelup": return new Binding(name, Kind.Wheel, Wheel: 120);
             case "wheeldown": return new Binding(name, Kind.Wheel, Wheel: -120);
         }

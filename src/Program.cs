@@ -24,7 +24,7 @@ internal static class Program
         bool consoleMode = Has("--console");
         bool forceKeyboard = Has("--keyboard");
         bool verbose = Has("--verbose");
-        bool autostarted = Has("--autostart");
+        bool autostarted = Has(Autostart.Argument);
         // The console is set up before anything is logged, so the first lines reach it.
         if (consoleMode) OpenConsole();
 

@@ -70,9 +70,9 @@ internal sealed class TrayApp : WinForms.ApplicationContext
     }
 
     /// <summary>
-    /// Only Mode 1 means the Xbox pad; any other value is shown as keyboard and mouse.
+    /// Only ModeXbox means the Xbox pad; any other value is shown as keyboard and mouse.
     /// </summary>
-    private string ModeText => _output.Mode == 1
+    private string ModeText => _output.Mode == Protocol.ModeXbox
         ? "Xbox controller"
         : "Keyboard and mouse";
 

@@ -23,24 +23,24 @@ public sealed class XboxOutput : IGamepadOutput
     /// </summary>
     private static readonly (ushort Bit, Xbox360Button Button)[] Buttons =
     {
-        (0x0001, Xbox360Button.Up),
-        (0x0002, Xbox360Button.Down),
-        (0x0004, Xbox360Button.Left),
-        (0x0008, Xbox360Button.Right),
-        (0x0010, Xbox360Button.Start),
-        (0x0020, Xbox360Button.Back),
-        (0x0040, Xbox360Button.LeftThumb),
-        (0x0080, Xbox360Button.RightThumb),
-        (0x0100, Xbox360Button.LeftShoulder),
-        (0x0200, Xbox360Button.RightShoulder),
-        (0x0400, Xbox360Button.Guide),
-        (0x1000, Xbox360Button.A),
-        (0x2000, Xbox360Button.B),
-        (0x4000, Xbox360Button.X),
-        (0x8000, Xbox360Button.Y),
+        (Protocol.DpadUp, Xbox360Button.Up),
+        (Protocol.DpadDown, Xbox360Button.Down),
+        (Protocol.DpadLeft, Xbox360Button.Left),
+        (Protocol.DpadRight, Xbox360Button.Right),
+        (Protocol.Start, Xbox360Button.Start),
+        (Protocol.Back, Xbox360Button.Back),
+        (Protocol.LeftThumb, Xbox360Button.LeftThumb),
+        (Protocol.RightThumb, Xbox360Button.RightThumb),
+        (Protocol.LeftShoulder, Xbox360Button.LeftShoulder),
+        (Protocol.RightShoulder, Xbox360Button.RightShoulder),
+        (Protocol.Guide, Xbox360Button.Guide),
+        (Protocol.A, Xbox360Button.A),
+        (Protocol.B, Xbox360Button.B),
+        (Protocol.X, Xbox360Button.X),
+        (Protocol.Y, Xbox360Button.Y),
     };
 
-    public byte Mode => 1;
+    public byte Mode => Protocol.ModeXbox;
 
     /// <summary>Motore grande e piccolo dell'ultimo rumble richiesto dal telefono: 0 = fermo.</summary>
     public (byte Large, byte Small) Rumble
