@@ -131,11 +131,11 @@ public sealed class KeyboardMouseOutput : IGamepadOutput
 
     private void AddStick(HashSet<string> active, string prefix, short x, short y)
     {
-        double dz = _map.StickThreshold * short.MaxValue;
-        if (y > dz) active.Add(prefix + "Up");
-        if (y < -dz) active.Add(prefix + "Down");
-        if (x < -dz) active.Add(prefix + "Left");
-        if (x > dz) active.Add(prefix + "Right");
+        double threshold = _map.StickThreshold * short.MaxValue;
+        if (y > threshold) active.Add(prefix + "Up");
+        if (y < -threshold) active.Add(prefix + "Down");
+        if (x < -threshold) active.Add(prefix + "Left");
+        if (x > threshold) active.Add(prefix + "Right");
     }
 
     private static void Send(Binding b, bool down)

@@ -107,7 +107,7 @@ public static class Protocol
         var packet = Header(TypeDiscoverReply, 1 + name.Length);
         packet[HeaderSize] = mode;
         // There is no length prefix; the name runs to the end of the packet.
-        name.CopyTo((Span<byte>)packet.AsSpan(HeaderSize + 1));
+        name.CopyTo(packet.AsSpan(HeaderSize + 1));
         return packet;
     }
 

@@ -14,7 +14,7 @@ internal sealed class TrayApp : WinForms.ApplicationContext
     private readonly GamepadServer _server;
     private readonly IGamepadOutput _output;
     private readonly string? _keymapPath;
-    private readonly bool _xboxAvailable;
+    private readonly bool _modeChosen;
     private readonly WinForms.NotifyIcon _icon;
     private readonly WinForms.ContextMenuStrip _menu;
     private readonly SynchronizationContext _ui;
@@ -24,14 +24,14 @@ internal sealed class TrayApp : WinForms.ApplicationContext
         GamepadServer server,
         IGamepadOutput output,
         string? keymapPath,
-        bool xboxAvailable,
+        bool modeChosen,
         bool showWelcome,
         bool firstRun)
     {
         _server = server;
         _output = output;
         _keymapPath = keymapPath;
-        _xboxAvailable = xboxAvailable;
+        _modeChosen = modeChosen;
         _menu = new WinForms.ContextMenuStrip();
         // The menu is rebuilt every time it opens, so the phone state, addresses and autostart
         // check are always current when shown.
@@ -133,7 +133,7 @@ internal sealed class TrayApp : WinForms.ApplicationContext
             _menu.Items.Add(keys);
         }
 
-        if (!_xboxAvailable)
+        if (!_modeChosen)
         {
             var vigem = new WinForms.ToolStripMenuItem("Get Xbox controller mode (install ViGEmBus)...");
             vigem.Click += (_, _) => Open(ViGEmBusUrl);

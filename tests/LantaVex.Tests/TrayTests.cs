@@ -15,7 +15,7 @@ public class TrayTests : IDisposable
     {
         _server = new GamepadServer(_output, verbose: false);
         _server.Start();
-        _app = new TrayApp(_server, _output, "/tmp/keys dir/keymap.json", xboxAvailable: false, showWelcome: false, firstRun: false);
+        _app = new TrayApp(_server, _output, "/tmp/keys dir/keymap.json", modeChosen: false, showWelcome: false, firstRun: false);
         _icon = (NotifyIcon)typeof(TrayApp).GetField("_icon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_app)!;
     }
 
