@@ -1,16 +1,16 @@
 namespace LantaVex;
 
 /// <summary>
-/// Destinazione degli stati gamepad ricevuti dal telefono. Due implementazioni: KeyboardOutput
-/// traduce lo stato in pressioni di tastiera e movimento del mouse (sempre disponibile);
-/// XboxOutput pilota un controller Xbox 360 virtuale tramite ViGEmBus.
+/// Destination of the gamepad states received from the phone. Two implementations:
+/// KeyboardMouseOutput turns the state into key presses and mouse movement (always available);
+/// XboxOutput drives a virtual Xbox 360 controller through ViGEmBus.
 /// </summary>
 public interface IGamepadOutput : IDisposable
 {
-    /// <summary>1 = controller Xbox 360 virtuale, altrimenti tastiera e mouse.</summary>
+    /// <summary>Protocol.ModeXbox = virtual Xbox 360 controller, otherwise keyboard and mouse.</summary>
     byte Mode { get; }
 
-    /// <summary>Nome mostrato nel log e nel titolo della finestra.</summary>
+    /// <summary>Name shown in the log.</summary>
     string Name { get; }
 
     /// <summary>
@@ -19,9 +19,9 @@ public interface IGamepadOutput : IDisposable
     /// </summary>
     void Apply(GamepadState state);
 
-    /// <summary>Riporta l'uscita allo stato di riposo.</summary>
+    /// <summary>Returns the output to its resting state.</summary>
     void Reset();
 
-    /// <summary>Motore grande e piccolo dell'ultimo rumble richiesto dal telefono: 0 = fermo.</summary>
+    /// <summary>Large and small motor of the last rumble the game asked for: 0 = stopped.</summary>
     (byte Large, byte Small) Rumble { get; }
 }

@@ -5,7 +5,7 @@ using WinForms = System.Windows.Forms;
 namespace LantaVex;
 
 /// <summary>
-/// Icone nel vassoio con piccolo menu: nessuna finestra di configurazione, philosophy "open, connect, play".
+/// Tray icon with a small menu: no settings window, philosophy "open, connect, play".
 /// </summary>
 internal sealed class TrayApp : WinForms.ApplicationContext
 {
@@ -50,7 +50,7 @@ internal sealed class TrayApp : WinForms.ApplicationContext
         _icon.DoubleClick += (_, _) => ShowLog();
         UpdateStatus();
 
-        // PhoneChanged arriva dall'altro thread.
+        // PhoneChanged comes from the other thread.
         _server.PhoneChanged += _ => _ui.Post(_ => UpdateStatus(), null);
 
         if (showWelcome)

@@ -5,9 +5,9 @@ using System.Runtime.InteropServices;
 namespace LantaVex;
 
 /// <summary>
-/// Un gamepad vettoriale dipinto a 32 px per il vassoio, colorato secondo lo stato:
-/// grigio quando nessun telefono e' connesso, verde quando lo e'.
-/// Niente asset sparsi per il disco.
+/// A vector gamepad painted at 32 px for the tray, coloured by the state:
+/// grey when no phone is connected, green when one is.
+/// No assets scattered over the disk.
 /// </summary>
 internal static class TrayIcons
 {

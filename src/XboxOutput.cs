@@ -6,15 +6,15 @@ using Nefarius.ViGEm.Client.Targets.Xbox360;
 namespace LantaVex;
 
 /// <summary>
-/// Sink gamepad virtuale Xbox 360 tramite ViGEmBus: Windows e i giochi lo vedono esattamente come
-/// un Wireless Receiver reale.
+/// Virtual Xbox 360 gamepad sink through ViGEmBus: Windows and games see it exactly like
+/// a real Wireless Receiver.
 /// </summary>
 public sealed class XboxOutput : IGamepadOutput
 {
     private readonly ViGEmClient _client;
     private readonly IXbox360Controller _pad;
 
-    // Stato del rumble: scritto dal thread USB interno di ViGEm, letto dal thread di rete.
+    // Rumble state: written by ViGEm's internal USB thread, read by the network thread.
     private volatile int _rumble;
 
     /// <summary>
@@ -42,7 +42,7 @@ public sealed class XboxOutput : IGamepadOutput
 
     public byte Mode => Protocol.ModeXbox;
 
-    /// <summary>Motore grande e piccolo dell'ultimo rumble richiesto dal telefono: 0 = fermo.</summary>
+    /// <summary>Large and small motor of the last rumble the game asked for: 0 = stopped.</summary>
     public (byte Large, byte Small) Rumble
     {
         get
@@ -63,7 +63,7 @@ public sealed class XboxOutput : IGamepadOutput
         _pad.FeedbackReceived += (_, e) => _rumble = (e.LargeMotor << 8) | e.SmallMotor;
     }
 
-    /// <summary>Prova a creare il pad; restituisce false se ViGEmBus non e' presente.</summary>
+    /// <summary>Tries to create the pad; returns false if ViGEmBus is not there.</summary>
     public static bool TryCreate(out XboxOutput? output, out string error)
     {
         output = null;
