@@ -41,11 +41,19 @@ internal sealed class LogForm : Form
         // Written may fire on any thread, and BeginInvoke needs a window handle. Lines arriving
         // before the handle exists or after disposal are dropped.
         if (IsDisposed || !IsHandleCreated) return;
-        BeginInvoke(new Action(() =>
+        try
         {
-            _text.AppendText(Environment.NewLine + line);
-            ScrollToEnd();
-        }));
+            BeginInvoke(new Action(() =>
+            {
+                _text.AppendText(Environment.NewLine + line);
+                ScrollToEnd();
+            }));
+        }
+        catch (InvalidOperationException)
+        {
+            // The window closed between the check and BeginInvoke; without this the logging
+            // thread would throw.
+        }
     }
 
     private void ScrollToEnd()

@@ -19,6 +19,8 @@ internal sealed class TrayApp : WinForms.ApplicationContext
     private readonly WinForms.ContextMenuStrip _menu;
     private readonly SynchronizationContext _ui;
     private LogForm? _logForm;
+    // Made once: a new font at each opening of the menu would leak a GDI handle.
+    private Font? _titleFont;
 
     public TrayApp(
         GamepadServer server,
@@ -88,11 +90,15 @@ internal sealed class TrayApp : WinForms.ApplicationContext
 
     private void BuildMenu()
     {
-        // Clears the previous items so each opening does not add a duplicate set.
+        // Clears and disposes the previous items so each opening neither adds a duplicate set
+        // nor leaks the old one.
+        var old = new WinForms.ToolStripItem[_menu.Items.Count];
+        _menu.Items.CopyTo(old, 0);
         _menu.Items.Clear();
+        foreach (var item in old) item.Dispose();
 
         var title = new WinForms.ToolStripMenuItem("LantaVex") { Enabled = false };
-        title.Font = new Font(title.Font, FontStyle.Bold);
+        title.Font = _titleFont ??= new Font(title.Font, FontStyle.Bold);
         _menu.Items.Add(title);
         _menu.Items.Add(new WinForms.ToolStripMenuItem("Mode: " + ModeText) { Enabled = false });
         var phone = _server.Phone;
@@ -199,6 +205,7 @@ internal sealed class TrayApp : WinForms.ApplicationContext
         {
             _icon.Dispose();
             _menu.Dispose();
+            _titleFont?.Dispose();
         }
         base.Dispose(disposing);
     }
